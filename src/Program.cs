@@ -108,8 +108,8 @@ namespace ObvoRo
                 {
                     if (i + 2 < inputArray.Length)      // make sure there are enough command line args remaining for the -property cmd
                     {
-                        // property string takes two params: propString|propVal
-                        PropertyList.Add(inputArray[i + 1], inputArray[i + 2]);
+                        // property string takes two params: propString|propVal; a repeated key keeps its last value
+                        PropertyList[inputArray[i + 1]] = inputArray[i + 2];
                         i += 2;
                     }
                 }

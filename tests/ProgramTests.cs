@@ -82,6 +82,9 @@ namespace ObvoRo.Tests
             Assert.Equal("Show: Hi Bob | Bye Bob" + Environment.NewLine, printed);
             var history = Assert.Single(Entries("Show", "delivered"));
             Assert.Contains("Hi Bob", history.Value);
+
+            printed = Run("-appID", "Show", "-property", "Name", "Ann", "-property", "Name", "Cy", "-add", Template, "0");
+            Assert.Equal("Show: Hi Cy | Bye Cy" + Environment.NewLine, printed);
         }
 
         [Fact]
