@@ -60,8 +60,8 @@ namespace ObvoRo
 
             // Init vars
             string strAppID = "";
-            bool m_bListSchedule = false;
-            bool m_bCancelSchedule = false;
+            bool bListSchedule = false;
+            bool bCancelSchedule = false;
             Dictionary<string, string> PropertyList = new Dictionary<string, string>();
             List<Toast> toastList = new List<Toast>();
 
@@ -116,12 +116,12 @@ namespace ObvoRo
                 else
                 if (inputArray[i] == "-cancel")
                 {
-                    m_bCancelSchedule = true;
+                    bCancelSchedule = true;
                 }
                 else
                 if (inputArray[i] == "-list")
                 {
-                    m_bListSchedule = true;
+                    bListSchedule = true;
                 }
                 else
                 if (inputArray[i] == "-debug")
@@ -144,7 +144,7 @@ namespace ObvoRo
 
                     // Cancelling runs before the new toasts are added, so "-cancel" together with
                     // "-add" replaces the old schedule instead of wiping the new one.
-                    if (m_bCancelSchedule)
+                    if (bCancelSchedule)
                         // Cancel all TorreNix toast related to strAppID
                         CancelAllToasts(strAppID);
 
@@ -161,7 +161,7 @@ namespace ObvoRo
                     }
 
                     // Listing runs last, so it includes toasts scheduled in this same run.
-                    if (m_bListSchedule)
+                    if (bListSchedule)
                         ListScheduledToasts(strAppID);
                 }
             }
