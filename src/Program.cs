@@ -354,10 +354,9 @@ namespace ObvoRo
         {
             try
             {
-                // Despite its name this is the message body; each matching delivery time is
-                // appended on its own line.
-                string messageBoxTitle = "Scheduled toasts for \"" + strAppID + "\"\n";
-                string messageBoxCaption = "Toast List";
+                // Each matching delivery time is appended on its own line.
+                string messageBoxText = "Scheduled toasts for \"" + strAppID + "\"\n";
+                string messageBoxTitle = "Toast List";
                 MessageBoxButtons buttons = MessageBoxButtons.OK;
 
                 var scheduledToasts = ToastNotificationManager.CreateToastNotifier(strAppID).GetScheduledToastNotifications();
@@ -370,11 +369,11 @@ namespace ObvoRo
                     {
                         // DeliveryTime prints in the default DateTimeOffset format, including its
                         // UTC offset.
-                        messageBoxTitle += scheduledToast.DeliveryTime.ToString() + "\n";
+                        messageBoxText += scheduledToast.DeliveryTime.ToString() + "\n";
                     }
                 }
 
-                MessageBox.Show(messageBoxTitle, messageBoxCaption, buttons);
+                MessageBox.Show(messageBoxText, messageBoxTitle, buttons);
             }
             catch (Exception e)
             {
