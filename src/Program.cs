@@ -52,9 +52,7 @@ namespace ObvoRo
             {
                 // Display some debug info
                 string messageBoxTitle = "Toast Scheduler Debug Hook";
-                // DefaultIfEmpty cannot be empty here because Main already returned on zero
-                // arguments.
-                System.Windows.Forms.MessageBox.Show(inputArgs.DefaultIfEmpty().ElementAt(0), messageBoxTitle, MessageBoxButtons.OK);
+                System.Windows.Forms.MessageBox.Show(inputArgs[0], messageBoxTitle, MessageBoxButtons.OK);
 
             }
 
