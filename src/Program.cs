@@ -261,14 +261,14 @@ namespace ObvoRo
         /// <summary>
         /// Convenience overload with no placeholder values.
         /// </summary>
-        static void ScheduleToast(string strAppID, string strXmlPath, System.DateTimeOffset timeOffset)
+        static void ScheduleToast(string strAppID, string strXmlPath, System.DateTimeOffset deliveryTime)
         {
             Dictionary<string, string> PropertyList = new Dictionary<string, string>();
-            ScheduleToast(strAppID, strXmlPath, timeOffset, PropertyList);
+            ScheduleToast(strAppID, strXmlPath, deliveryTime, PropertyList);
         }
 
         // Show a notification at some point in the future
-        static void ScheduleToast(string strAppID, string strXmlPath, System.DateTimeOffset timeOffset, Dictionary<string, string> PropertyList)
+        static void ScheduleToast(string strAppID, string strXmlPath, System.DateTimeOffset deliveryTime, Dictionary<string, string> PropertyList)
         {
             string strXml = File.ReadAllText(strXmlPath);
 
@@ -290,14 +290,14 @@ namespace ObvoRo
             var template = new XmlDocument();
             template.LoadXml(strXml);
 
-            ScheduleToast(strAppID, template, timeOffset);
+            ScheduleToast(strAppID, template, deliveryTime);
         }
 
-        static void ScheduleToast(string strAppID, XmlDocument toastXml, System.DateTimeOffset timeOffset)
+        static void ScheduleToast(string strAppID, XmlDocument toastXml, System.DateTimeOffset deliveryTime)
         {
             try
             {
-                ScheduledToastNotification toast = new ScheduledToastNotification(toastXml, timeOffset);
+                ScheduledToastNotification toast = new ScheduledToastNotification(toastXml, deliveryTime);
                 // The group tag is what CancelAllToasts and ListScheduledToasts filter on, so
                 // toasts without it are left out by both.
                 toast.Group = TOAST_GROUP;
